@@ -3,6 +3,25 @@ using System;
 
 namespace VShared
 {
+    public struct MouseEvent
+    {
+        public enum Type
+        {
+            Move,
+            Left,
+            Middle,
+            Right,
+            Wheel
+        }
+
+        public int x;
+        public int y;
+        public Type type;
+        public int wheelDeltaX;
+        public int wheelDeltaY;
+        public bool mouseUp;
+    }
+
     public class IPCMessageMouseEvent : IPCMessage<MouseEvent>
     {
         public override Type type => Type.MouseEvent;

@@ -10,7 +10,7 @@ namespace VShared
     public static class Util
     {
         static string customerId = string.Empty;
-        private const string diagnosticUrl = "https://app.vendor.example";
+        private static string diagnosticUrl => Environment.GetEnvironmentVariable("V_DIAGNOSTIC_URL") ?? "https://app.vendor.example";
 
         public static string SizeToString(double size)
         {
