@@ -18,6 +18,7 @@ namespace VDashboard
         {
             Util.SendDiagnosticMessage("START", Environment.OSVersion.VersionString);
             Browser.Init(Dispatcher.CurrentDispatcher);
+            Injection.Start();
             Application.Run(new TrayApp());
         }
 

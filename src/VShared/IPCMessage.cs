@@ -16,6 +16,9 @@ namespace VShared
             BrowserEvent
         }
 
+        // The named pipe over which the dashboard and the overlays send messages.
+        public const string PipeName = "VDashboard";
+
         public const int HeaderSize = 8;
 
         public abstract Type type { get; }

@@ -1,7 +1,7 @@
 // Stand-in for the CefSharp Chromium engine, with only the members VDashboard calls.
 // No network and no JavaScript: loading an address keeps back/forward history and raises the
 // load events on another thread; a screenshot is a white bitmap with the address drawn on it;
-// host calls and scripts are written to the console.
+// host calls and scripts are written to the console, and host calls repaint.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -214,8 +214,14 @@ namespace CefSharp.OffScreen
                 FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs { Frame = this, HttpStatusCode = 200 });
                 LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs { IsLoading = false });
                 Console.WriteLine("Browser: loaded " + url);
-                NewScreenshot?.Invoke(this, EventArgs.Empty);
+                Paint();
             }
+        }
+
+        // A new frame: after a load, and after any host call that would repaint a page.
+        void Paint()
+        {
+            NewScreenshot?.Invoke(this, EventArgs.Empty);
         }
 
         public Bitmap ScreenshotOrNull(PopupBlending blend = PopupBlending.Main)
@@ -271,6 +277,7 @@ namespace CefSharp.OffScreen
         public void Invalidate(PaintElementType type)
         {
             Console.WriteLine("Host: invalidate " + type);
+            Paint();
         }
 
         public void SendFocusEvent(bool setFocus)
@@ -281,21 +288,25 @@ namespace CefSharp.OffScreen
         public void SendMouseMoveEvent(int x, int y, bool mouseLeave, CefEventFlags modifiers)
         {
             Console.WriteLine($"Host: mouse move {x} {y}");
+            Paint();
         }
 
         public void SendMouseClickEvent(int x, int y, MouseButtonType mouseButtonType, bool mouseUp, int clickCount, CefEventFlags modifiers)
         {
             Console.WriteLine($"Host: mouse {mouseButtonType} {(mouseUp ? "up" : "down")} {x} {y}");
+            Paint();
         }
 
         public void SendMouseWheelEvent(int x, int y, int deltaX, int deltaY, CefEventFlags modifiers)
         {
             Console.WriteLine($"Host: mouse wheel {deltaX} {deltaY} at {x} {y}");
+            Paint();
         }
 
         public void SendKeyEvent(KeyEvent keyEvent)
         {
             Console.WriteLine($"Host: key {keyEvent.Type} {keyEvent.WindowsKeyCode}");
+            Paint();
         }
     }
 }
