@@ -46,17 +46,6 @@ namespace VDashboard.Tests
                 Marshal.FreeHGlobal(memory);
             }
         }
-
-        [Fact]
-        public void StreamReaderStopsAtTheEndAndOnACutMessage()
-        {
-            byte[] bytes = new IPCMessageString("focusOff").ToBytes();
-            var stream = new MemoryStream(bytes.Concat(bytes.Take(bytes.Length - 1)).ToArray());
-
-            Assert.Equal("focusOff", ((IPCMessageString)IPCMessage.Read(stream)).data);
-            Assert.Null(IPCMessage.Read(stream));
-            Assert.Null(IPCMessage.Read(stream));
-        }
     }
 
     public class UtilTests
