@@ -80,8 +80,7 @@ namespace VDashboard
                 {
                     while (injectee.messages.TryDequeue(out IPCMessage message))
                     {
-                        byte[] bytes = message.ToBytes();
-                        pipe.Write(bytes, 0, bytes.Length);
+                        message.WriteTo(pipe);
                     }
 
                     Thread.Sleep(10);

@@ -19,7 +19,7 @@ namespace VShared
         // The named pipe over which the dashboard and the overlays send messages.
         public const string PipeName = "VDashboard";
 
-        public const int HeaderSize = 8;
+        protected const int HeaderSize = 8;
 
         public abstract Type type { get; }
 
@@ -33,6 +33,12 @@ namespace VShared
             BitConverter.GetBytes(data.Length).CopyTo(bytes, 4);
             data.CopyTo(bytes, HeaderSize);
             return bytes;
+        }
+
+        public void WriteTo(Stream stream)
+        {
+            byte[] bytes = ToBytes();
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         // Reads the message that starts totalBytes past intPtr, and advances totalBytes past it.

@@ -44,24 +44,24 @@ namespace Overlay
                 {
                     case "move":
                         (x, y) = (numbers[1], numbers[2]);
-                        Send(pipe, new IPCMessageMouseEvent(x, y));
+                        new IPCMessageMouseEvent(x, y).WriteTo(pipe);
                         break;
                     case "click":
                         (x, y) = (numbers[1], numbers[2]);
-                        Send(pipe, new IPCMessageMouseEvent(x, y, MouseEvent.Type.Left));
-                        Send(pipe, new IPCMessageMouseEvent(x, y, MouseEvent.Type.Left, mouseUp: true));
+                        new IPCMessageMouseEvent(x, y, MouseEvent.Type.Left).WriteTo(pipe);
+                        new IPCMessageMouseEvent(x, y, MouseEvent.Type.Left, mouseUp: true).WriteTo(pipe);
                         break;
                     case "wheel":
-                        Send(pipe, new IPCMessageMouseEvent(x, y, MouseEvent.Type.Wheel, numbers[1], numbers[2]));
+                        new IPCMessageMouseEvent(x, y, MouseEvent.Type.Wheel, numbers[1], numbers[2]).WriteTo(pipe);
                         break;
                     case "key":
-                        Send(pipe, new IPCMessageKeyEvent(new IPCKeyEvent { Type = 1, WindowsKeyCode = numbers[1] }));
+                        new IPCMessageKeyEvent(new IPCKeyEvent { Type = 1, WindowsKeyCode = numbers[1] }).WriteTo(pipe);
                         break;
                     case "back":
-                        Send(pipe, new IPCMessageBrowserEvent(new BrowserEvent { type = BrowserEvent.Type.BACK }));
+                        new IPCMessageBrowserEvent(new BrowserEvent { type = BrowserEvent.Type.BACK }).WriteTo(pipe);
                         break;
                     case "forward":
-                        Send(pipe, new IPCMessageBrowserEvent(new BrowserEvent { type = BrowserEvent.Type.FORWARD }));
+                        new IPCMessageBrowserEvent(new BrowserEvent { type = BrowserEvent.Type.FORWARD }).WriteTo(pipe);
                         break;
                     case "save":
                         Save(words[1]);
@@ -71,12 +71,6 @@ namespace Overlay
                         break;
                 }
             }
-        }
-
-        static void Send(Stream pipe, IPCMessage message)
-        {
-            byte[] bytes = message.ToBytes();
-            pipe.Write(bytes, 0, bytes.Length);
         }
 
         // The frame's header: Id, Height, Stride, Width.

@@ -109,8 +109,7 @@ namespace VDashboard.Tests
 
         static void Send(Stream overlay, BrowserEvent.Type type)
         {
-            byte[] bytes = new IPCMessageBrowserEvent(new BrowserEvent { type = type }).ToBytes();
-            overlay.Write(bytes, 0, bytes.Length);
+            new IPCMessageBrowserEvent(new BrowserEvent { type = type }).WriteTo(overlay);
         }
 
         // Id, Height, Stride, Width
