@@ -68,10 +68,7 @@ namespace VDashboard.Tests
             Assert.False(Browser.browserInstance.CanGoForward);
         }
     }
-}
 
-namespace VDashboard.Tests
-{
     [Collection("Browser")]
     public class InjectionTests
     {
