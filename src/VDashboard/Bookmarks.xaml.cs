@@ -50,12 +50,17 @@ namespace VDashboard
                     return x.index.CompareTo(y.index);
                 });
 
+                while (bookmarks.Count < 18)
+                {
+                    bookmarks.Add(new Bookmark { index = bookmarks.Count, url = "" });
+                }
+
                 if (File.Exists(userBookmarksFile))
                 {
                     var customBookmarks = JsonConvert.DeserializeObject<List<Bookmark>>(File.ReadAllText(userBookmarksFile));
                     foreach (var customBookmark in customBookmarks)
                     {
-                        if (null == bookmarks.Find((Bookmark testBookmark) => testBookmark.url == customBookmark.url))
+                        if (null == bookmarks.Find((Bookmark testBookmark) => testBookmark.index == customBookmark.index && testBookmark.url == customBookmark.url))
                         {
                             bookmarks[customBookmark.index] = customBookmark;
                         }
@@ -157,7 +162,7 @@ namespace VDashboard
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Could not load bookmarks: " + ex.Message);
+                MessageBox.Show("Could not load bookmarks: " + ex.Message);
             }
         }
 
@@ -189,6 +194,11 @@ namespace VDashboard
                 {
                     return x.index.CompareTo(y.index);
                 });
+
+                while (bookmarks.Count < 18)
+                {
+                    bookmarks.Add(new Bookmark { index = bookmarks.Count, url = "" });
+                }
 
                 List<Bookmark> newBookmarks = new List<Bookmark>();
 
@@ -378,7 +388,7 @@ namespace VDashboard
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Could not save bookmarks: " + ex.Message);
+                MessageBox.Show("Could not save bookmarks: " + ex.Message);
             }
         }
 
@@ -504,7 +514,7 @@ namespace VDashboard
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Could not save bookmarks: " + ex.Message);
+                MessageBox.Show("Could not save bookmarks: " + ex.Message);
             }
         }
     }

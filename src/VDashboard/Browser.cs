@@ -54,7 +54,10 @@ namespace VDashboard
                 if (!File.Exists(cdm))
                 {
                     string package = "widevinecdm.zip";
-                    new WebClient().DownloadFile(widevineURL, package);
+                    using (WebClient webClient = new WebClient())
+                    {
+                        webClient.DownloadFile(widevineURL, package);
+                    }
                     FastZip fastZip = new FastZip();
                     fastZip.ExtractZip(package, executablePath, null);
                     File.Delete(package);
@@ -265,9 +268,8 @@ namespace VDashboard
                     imageBuffer.Write(ref details);
                     imageBuffer.Write(bitmapData.Scan0, size - FastStructure<ImageDetails>.Size,
                         FastStructure<ImageDetails>.Size);
+                    imageBuffer.ReleaseWriteLock();
                 }
-
-                imageBuffer.ReleaseWriteLock();
             }
             catch
             {
