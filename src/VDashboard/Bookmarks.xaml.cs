@@ -173,7 +173,7 @@ namespace VDashboard
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            TrayApp.OnBookmarskWindowClose();
+            TrayApp.OnBookmarksWindowClose();
         }
 
         private void saveButton_Click(object sender, RoutedEventArgs e)

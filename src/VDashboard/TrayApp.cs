@@ -49,7 +49,7 @@ namespace VDashboard
             ((Bookmarks)bookmarksWindow).Activate();
         }
 
-        public static void OnBookmarskWindowClose()
+        public static void OnBookmarksWindowClose()
         {
             bookmarksWindow = null;
         }
