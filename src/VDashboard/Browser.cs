@@ -62,8 +62,6 @@ namespace VDashboard
                     fastZip.ExtractZip(package, executablePath, null);
                     File.Delete(package);
                 }
-
-                File.Exists(cdm);
             }
             catch (Exception)
             {
@@ -91,8 +89,6 @@ namespace VDashboard
             }
 
             Browser.BrowserInitAsync();
-            var mainThread = dispatcher.Thread;
-            var currentThread = Thread.CurrentThread;
         }
 
         static void SendMessage(IPCMessage message)

@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Text;
 
 namespace VShared
 {
@@ -112,8 +111,7 @@ namespace VShared
 
                     if (synchronous)
                     {
-                        byte[] reply = client.UploadValues(diagnosticUrl + "/rest/diagnostic", "POST", post);
-                        string response = Encoding.Default.GetString(reply);
+                        client.UploadValues(diagnosticUrl + "/rest/diagnostic", "POST", post);
                     }
                     else
                     {
