@@ -124,11 +124,11 @@ namespace VDashboard
             
             browserInstance.RegisterJsObject("callbackObj", new JSCallback());
             
-            keyboardFocusScript = File.ReadAllText(@".\resources\KeyboardFocus.js");
-            browserInstance.FrameLoadStart += (s, argsi) =>
+            keyboardFocusScript = File.ReadAllText(resourcePath + @"\KeyboardFocus.js");
+            browserInstance.FrameLoadStart += (s, args) =>
             {
                 var currentBrowser = (ChromiumWebBrowser)s;
-                if (argsi.Frame.IsMain)
+                if (args.Frame.IsMain)
                 {
                     currentBrowser.SetZoomLevel(1.34);
                 }
